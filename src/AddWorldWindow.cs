@@ -46,5 +46,6 @@ public sealed class AddWorldWindow : DarkTemplateWindow
     private void Warn(string text) => MessageBox.Show(this, text, "Check world details", MessageBoxButton.OK, MessageBoxImage.Warning);
     internal static Grid FormGrid(int rows) { var g = new Grid { Margin = new Thickness(22) }; for (var i = 0; i < rows; i++) g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); return g; }
     internal static void Add(Grid root, int row, string label, Control control) { var panel = new StackPanel { Margin = new Thickness(0, 0, 0, 9) }; panel.Children.Add(new TextBlock { Text = label }); panel.Children.Add(control); Grid.SetRow(panel, row); root.Children.Add(panel); }
+    internal static T Place<T>(Grid root, int row, T element) where T : UIElement { Grid.SetRow(element, row); root.Children.Add(element); return element; }
     internal static Button Primary(string text, RoutedEventHandler click) { var b = new Button { Content = text, HorizontalAlignment = HorizontalAlignment.Center, MinWidth = 160, Margin = new Thickness(4) }; b.SetResourceReference(FrameworkElement.StyleProperty, "PrimaryButton"); b.Click += click; return b; }
 }

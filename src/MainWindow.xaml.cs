@@ -506,6 +506,7 @@ public partial class MainWindow : DarkTemplateWindow
                     Write("Installed Paper at " + await _paper.InstallAsync(build!, Folder) + ".");
 
                 InstallPlayerStatsPlugin();
+                DeploySelectedPackages(Folder, "plugins");
             }
             var java = (await GetJavaAsync()).Path;
             await CreateStartAssetsAsync(options.MinMemory, options.MaxMemory, java, options.Runtime);
@@ -766,7 +767,7 @@ public partial class MainWindow : DarkTemplateWindow
     /// Undoes EscapeProperty for ':', '=' and doubled backslashes. Line breaks that were turned
     /// into spaces stay spaces.
     /// </summary>
-    private static string UnescapeProperty(string value) => value.Replace("\\:", ":").Replace("\\=", "=").Replace("\\\\", "\\");
+    internal static string UnescapeProperty(string value) => value.Replace("\\:", ":").Replace("\\=", "=").Replace("\\\\", "\\");
     private void Import_Click(object sender, RoutedEventArgs e)
     {
         var dialog = new OpenFileDialog { Filter = "Java archives (*.jar)|*.jar", CheckFileExists = true };
@@ -818,7 +819,7 @@ public partial class MainWindow : DarkTemplateWindow
         Write("Created EULA file: " + eulaPath + ".");
         return scriptPath;
     }
-    private static async Task<bool> IsServerListeningAsync(int port)
+    internal static async Task<bool> IsServerListeningAsync(int port)
     {
         try { using var client = new TcpClient(); await client.ConnectAsync("127.0.0.1", port).WaitAsync(TimeSpan.FromMilliseconds(500)); return true; }
         catch { return false; }

@@ -260,7 +260,7 @@ public sealed class ServerManagementEditorWindow : DarkTemplateWindow
     /// match. The value is everything after the first '=' and is not trimmed, so "level-seed="
     /// yields an empty string rather than the fallback.
     /// </summary>
-    private static string ReadProperty(string folder,string key,string fallback)
+    internal static string ReadProperty(string folder,string key,string fallback)
     {
         string path=Path.Combine(folder,"server.properties");if(!File.Exists(path))return fallback;
         string? line=File.ReadLines(path).FirstOrDefault(x=>x.StartsWith(key+"=",StringComparison.OrdinalIgnoreCase));
@@ -280,7 +280,7 @@ public sealed class ServerManagementEditorWindow : DarkTemplateWindow
     /// and all other keys. The text goes to a side file that is then moved over the original, so a
     /// failed write leaves the old file in place.
     /// </summary>
-    private static void WriteProperties(string folder,IReadOnlyDictionary<string,string> values)
+    internal static void WriteProperties(string folder,IReadOnlyDictionary<string,string> values)
     {
         string path=Path.Combine(folder,"server.properties");
         List<string> lines=File.Exists(path)?File.ReadAllLines(path).ToList():[];
