@@ -16,7 +16,7 @@ namespace Bravidor.MinecraftServerMods;
 /// </summary>
 public sealed class ApprovedPlayersWindow : DarkTemplateWindow
 {
-    private static readonly Regex ValidName = new("^[A-Za-z0-9_]{3,16}$");
+    internal static readonly Regex ValidName = new("^[A-Za-z0-9_]{3,16}$");
     private readonly string _folder;
     private readonly ObservableCollection<string> _players;
     private readonly ListBox _list;

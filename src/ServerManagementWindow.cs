@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -172,7 +171,7 @@ public sealed class ServerManagementWindow : DarkTemplateWindow
     private async Task AddOperatorAsync()
     {
         var name = _player.Text.Trim();
-        if (!Regex.IsMatch(name, "^[A-Za-z0-9_]{3,16}$")) { _status.Text = "A Minecraft name has 3 to 16 letters, digits or underscores."; return; }
+        if (!ApprovedPlayersWindow.ValidName.IsMatch(name)) { _status.Text = "A Minecraft name has 3 to 16 letters, digits or underscores."; return; }
         if (!await ServerStoppedAsync()) return;
         using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
         using var response = await client.GetAsync("https://api.mojang.com/users/profiles/minecraft/" + Uri.EscapeDataString(name));
