@@ -275,7 +275,7 @@ public partial class MainWindow : DarkTemplateWindow
             Description = "Choose the Minecraft server install folder",
             UseDescriptionForTitle = true,
             ShowNewFolderButton = true,
-            InitialDirectory = Directory.Exists(Folder) ? Folder : BravidorPaths.MinecraftServers
+            InitialDirectory = !string.IsNullOrWhiteSpace(ServerFolderBox.Text) && Directory.Exists(Folder) ? Folder : BravidorPaths.MinecraftServers
         };
 
         if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
@@ -362,7 +362,7 @@ public partial class MainWindow : DarkTemplateWindow
     }
     private async void SeedLibrary_Click(object sender, RoutedEventArgs e)
     {
-        if (_pendingOptions == null)
+        if (_pendingOptions == null || !_pendingOptions.AcceptedEula)
         {
             MessageBox.Show(this, "Complete 1. SERVER SETUP OPTIONS first so BRAVIDOR knows the world-generation settings and has your explicit EULA confirmation.", "Server setup required", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
@@ -678,8 +678,8 @@ public partial class MainWindow : DarkTemplateWindow
         File.WriteAllLines(staged, lines);
 
         // Up to five move attempts are made, 300 ms apart, about 1.2 s of waiting in all, while
-        // another process holds the file. Only IOException is retried. On the fifth attempt the
-        // filter no longer matches, so that exception leaves the method.
+        // another process holds the file. Only IOException is retried. After the fifth failure the
+        // staged file is removed and the explanation below is thrown.
         for (int attempt = 1; attempt <= 5; attempt++)
         {
             try
@@ -687,9 +687,9 @@ public partial class MainWindow : DarkTemplateWindow
                 File.Move(staged, path, true);
                 return;
             }
-            catch (IOException) when (attempt < 5)
+            catch (IOException)
             {
-                await Task.Delay(300);
+                if (attempt < 5) await Task.Delay(300);
             }
         }
 
@@ -809,14 +809,16 @@ public partial class MainWindow : DarkTemplateWindow
         bool fabric = string.Equals(runtime, "Fabric", StringComparison.OrdinalIgnoreCase);
         string scriptPath = Path.Combine(Folder, fabric ? "start-fabric.cmd" : "start-paper.cmd");
         string jar = fabric ? "fabric-server-launch.jar" : "paper.jar";
-        // eula.txt is rewritten with eula=true on every call.
-        await File.WriteAllTextAsync(eulaPath, "# Accepted explicitly through Install Minecraft Server\neula=true\n");
+        // eula.txt is rewritten with eula=true on every call whose options accept the EULA; the
+        // caller mirrors that acceptance into EulaBox. Otherwise an existing file is left as it is.
+        bool eula = EulaBox.IsChecked == true;
+        if (eula) await File.WriteAllTextAsync(eulaPath, "# Accepted explicitly through Install Minecraft Server\neula=true\n");
         // The script uses CRLF line endings for cmd, and the Java path is quoted to allow spaces.
         // Memory is in whole GB: min 4 and max 8 give -Xms4G -Xmx8G.
         await File.WriteAllTextAsync(scriptPath, $"@echo off\r\ntitle BRAVIDOR {runtime} Minecraft Server\r\n\"{javaPath}\" -Xms{min}G -Xmx{max}G -jar {jar} nogui\r\npause\r\n");
         Write("Created start script: " + scriptPath); RemoveLegacyServerShortcut();
         Write("The " + runtime + " start script is retained as a recovery tool inside the server folder.");
-        Write("Created EULA file: " + eulaPath + ".");
+        Write(eula ? "Created EULA file: " + eulaPath + "." : "The Minecraft EULA is not accepted, so " + eulaPath + " was not written.");
         return scriptPath;
     }
     internal static async Task<bool> IsServerListeningAsync(int port)
@@ -833,12 +835,13 @@ public partial class MainWindow : DarkTemplateWindow
     private void WhatItDoes_Click(object sender, RoutedEventArgs e) => ShowModalHidden(new HelpSupportWindow("Minecraft Server Config", "Configure, install, update, and repair a Java Paper server."));
     private void About_Click(object sender, RoutedEventArgs e) => MessageBox.Show(this, "BRAVIDOR-MC Server & GUI\n\nCreated by BRAVIDOR.\nMinecraft server creation and configuration for Fabric and Paper runtimes.", "About", MessageBoxButton.OK, MessageBoxImage.Information);
     /// <summary>
-    /// Returns the first candidate whose output yields a major version, not the highest one, so a
-    /// java on PATH is chosen before any Temurin folder. (0, "java") means nothing was detected,
-    /// and the start script then calls plain java.
+    /// Returns the candidate with the highest major version, and on a tie the first one, so a java
+    /// on PATH is chosen before a Temurin folder of the same major but not before a newer one.
+    /// (0, "java") means nothing was detected, and the start script then calls plain java.
     /// </summary>
     private static async Task<(int Major, string Path)> GetJavaAsync()
     {
+        (int Major, string Path) best = (0, "java");
         foreach (var java in JavaCandidates()) try
             {
                 var psi = new ProcessStartInfo(java, "-version") { UseShellExecute = false, RedirectStandardError = true, CreateNoWindow = true };
@@ -846,10 +849,10 @@ public partial class MainWindow : DarkTemplateWindow
                 // java -version prints to standard error. Example: openjdk version "21.0.2" gives
                 // 21.
                 var match = System.Text.RegularExpressions.Regex.Match(output, "version \\\"(?<major>\\d+)");
-                if (match.Success && int.TryParse(match.Groups["major"].Value, out var major)) return (major, java);
+                if (match.Success && int.TryParse(match.Groups["major"].Value, out var major) && major > best.Major) best = (major, java);
             }
             catch { }
-        return (0, "java");
+        return best;
     }
     private static IEnumerable<string> JavaCandidates()
     {

@@ -95,11 +95,13 @@ public sealed class SeedAssistantWindow : DarkTemplateWindow
         Render();
 
         // On close, every preview that is not a favorite is purged, including held ones. Holding
-        // only protects a tile from Refresh.
+        // only protects a tile from Refresh. The list is emptied so that a preview still
+        // generating is purged when it finishes.
         Closed += (_, _) =>
         {
             foreach (SeedItem item in _items.Where(item => !item.Favorite))
                 _service.Purge(item.Preview);
+            _items.Clear();
         };
     }
 
@@ -260,10 +262,12 @@ public sealed class SeedAssistantWindow : DarkTemplateWindow
         button.IsEnabled = false;
         try
         {
-            // The old preview is purged before generating. Preview is then cleared so that, if
-            // generation throws, the item never points at purged output.
+            // The old preview is purged before generating; a saved favorite stays saved. Preview is
+            // then cleared so that, if generation throws, the item never points at purged output,
+            // and the tile is no longer a favorite, so the new preview is temporary until saved.
             _service.Purge(item.Preview);
             item.Preview = null;
+            item.Favorite = false;
             // Progress<T> posts to the context it was created on, so these UI updates run on the
             // dispatcher thread.
             Progress<string> progress = new(message =>
@@ -272,6 +276,8 @@ public sealed class SeedAssistantWindow : DarkTemplateWindow
                 status.Text = message;
             });
             item.Preview = await _service.GenerateAsync(item.Seed, _serverFolder, progress);
+            // A tile replaced by Refresh, or a closed window, no longer lists the item.
+            if (!_items.Contains(item)) { _service.Purge(item.Preview); return; }
             item.Status = $"Exact Paper 26.2 preview complete ({item.Preview.RadiusBlocks}-block radius).";
             Render();
         }

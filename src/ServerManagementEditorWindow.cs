@@ -21,7 +21,7 @@ namespace Bravidor.MinecraftServerMods;
 /// </summary>
 public sealed class ServerManagementEditorWindow : DarkTemplateWindow
 {
-    private readonly ServerChoice _server;
+    private ServerChoice _server;
     private readonly System.Windows.Controls.ComboBox _world;
     private readonly System.Windows.Controls.ComboBox _game;
     private readonly System.Windows.Controls.ComboBox _difficulty;
@@ -144,8 +144,7 @@ public sealed class ServerManagementEditorWindow : DarkTemplateWindow
             min < 1 || max < min || max > 128 || !int.TryParse(_maxPlayers.Text, out int players) ||
             players is < 1 or > 1000)
         { Warn("RAM must be 1–128 GB with maximum at least minimum. Maximum players must be 1–1000."); return; }
-        if (!CanChangeWorld(profile))
-        { Warn("Stop the server before saving settings. A running server can overwrite server.properties during shutdown."); return; }
+        if (!CanChangeWorld(profile)) return;
         if (!int.TryParse(_port.Text, out int port) || port is < 1 or > 65535 ||
             !int.TryParse(_viewDistance.Text, out int viewDistance) || viewDistance is < 3 or > 32 ||
             !int.TryParse(_simulationDistance.Text, out int simulationDistance) || simulationDistance is < 3 or > 32 ||
@@ -192,6 +191,12 @@ public sealed class ServerManagementEditorWindow : DarkTemplateWindow
         // Properties and start scripts are written only in the selected world's folder. The
         // profile store has already been saved by this point.
         WriteProperties(profile.Folder,values); WriteMemory(profile.Folder,min,max);
+        // The server key and the listed profiles embed the port, so both are taken from the saved
+        // store; the selected world stays selected and its fields reload.
+        string key=ServerProfileStore.ServerKey(profile with { Port=port });
+        ServerProfile[] worlds=profiles.Where(x=>ServerProfileStore.ServerKey(x).Equals(key,StringComparison.OrdinalIgnoreCase)).ToArray();
+        _server=new ServerChoice(key,worlds.FirstOrDefault()??profile,worlds);
+        _world.ItemsSource=worlds;_world.SelectedItem=worlds.FirstOrDefault(x=>x.WorldName.Equals(profile.WorldName,StringComparison.OrdinalIgnoreCase));
         // Ports are not checked for uniqueness here.
         _status.Text="Settings saved. Duplicate configured ports are allowed; BRAVIDOR checks active port conflicts only when a server starts.";
         Saved?.Invoke(this,EventArgs.Empty);
