@@ -15,7 +15,7 @@ public class DarkTemplateWindow : Window
     Button _maximize = default!;
 
     [DllImport("dwmapi.dll")]
-    static extern int DwmSetWindowAttribute(nint h, int a, ref int v, int s);
+    static extern int DwmSetWindowAttribute(nint hwnd, int attribute, ref int value, int size);
 
     public DarkTemplateWindow()
     {
@@ -53,56 +53,55 @@ public class DarkTemplateWindow : Window
         if (_applied)
             return;
         _applied = true;
-        var c = Content as UIElement;
+        var content = Content as UIElement;
         // The content is detached first because an element can have only one parent and is
         // re-added to the grid below.
         Content = null;
-        var p = new Grid { Background = Background };
-        var e = p;
-        e.RowDefinitions.Add(
+        var root = new Grid { Background = Background };
+        root.RowDefinitions.Add(
             new RowDefinition { Height = new GridLength(48) });
-        e.RowDefinitions.Add(
+        root.RowDefinitions.Add(
             new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-        var g = new Border { BorderThickness = new Thickness(0, 0, 0, 1) };
-        g.SetResourceReference(Border.BackgroundProperty, "TitleBarBackground");
-        g.SetResourceReference(Border.BorderBrushProperty, "TitleBarBorder");
-        var h = new Grid();
-        h.ColumnDefinitions.Add(new ColumnDefinition
+        var titleBar = new Border { BorderThickness = new Thickness(0, 0, 0, 1) };
+        titleBar.SetResourceReference(Border.BackgroundProperty, "TitleBarBackground");
+        titleBar.SetResourceReference(Border.BorderBrushProperty, "TitleBarBorder");
+        var titleRow = new Grid();
+        titleRow.ColumnDefinitions.Add(new ColumnDefinition
         {
             Width = new GridLength(1, GridUnitType.Star),
         });
-        h.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        var i = new TextBlock
+        titleRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        var title = new TextBlock
         {
             Text = Title,
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(14, 0, 0, 0),
             FontSize = 12,
         };
-        i.SetResourceReference(TextBlock.ForegroundProperty, "TitleBarForeground");
-        h.Children.Add(i);
-        var n = new StackPanel { Orientation = Orientation.Horizontal };
-        n.Children.Add(
+        title.SetResourceReference(TextBlock.ForegroundProperty, "TitleBarForeground");
+        titleRow.Children.Add(title);
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal };
+        buttons.Children.Add(
             Chrome("\uE921", (_, _) => WindowState = WindowState.Minimized));
         _maximize = Chrome("\uE922", ToggleMaximize);
-        n.Children.Add(_maximize);
-        n.Children.Add(Chrome("\uE8BB", (_, _) => Close(), close: true));
-        Grid.SetColumn(n, 1);
-        h.Children.Add(n);
-        g.Child = h;
-        e.Children.Add(g);
-        if (c != null)
+        buttons.Children.Add(_maximize);
+        buttons.Children.Add(Chrome("\uE8BB", (_, _) => Close(), close: true));
+        Grid.SetColumn(buttons, 1);
+        titleRow.Children.Add(buttons);
+        titleBar.Child = titleRow;
+        root.Children.Add(titleBar);
+        if (content != null)
         {
-            Grid.SetRow(c, 1);
-            e.Children.Add(c);
+            Grid.SetRow(content, 1);
+            root.Children.Add(content);
         }
-        Content = e;
+        Content = root;
     }
 
     static Button Chrome(string glyph, RoutedEventHandler click,
         bool close = false)
     {
-        var b = new Button
+        var button = new Button
         {
             Content = glyph,
             Width = 54,
@@ -115,30 +114,30 @@ public class DarkTemplateWindow : Window
             BorderThickness = new Thickness(0),
             Focusable = false,
         };
-        b.SetResourceReference(ForegroundProperty, "TitleBarForeground");
+        button.SetResourceReference(ForegroundProperty, "TitleBarForeground");
         // The buttons lie inside the 48-pixel caption area, so without this their clicks would be
         // taken as title-bar drags.
-        WindowChrome.SetIsHitTestVisibleInChrome(b, true);
-        b.Click += click;
+        WindowChrome.SetIsHitTestVisibleInChrome(button, true);
+        button.Click += click;
         if (close)
         {
-            b.MouseEnter += (_, _) => b.Background =
+            button.MouseEnter += (_, _) => button.Background =
                 new SolidColorBrush(Media.Color.FromRgb(196, 43, 28));
-            b.MouseLeave += (_, _) => b.Background = Media.Brushes.Transparent;
+            button.MouseLeave += (_, _) => button.Background = Media.Brushes.Transparent;
         }
-        return b;
+        return button;
     }
 
     void ApplyFrame()
     {
-        var h = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-        const int r = 33;
-        int s = 2;
-        int t = 1;
+        var handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+        const int cornerPreference = 33;
+        int roundCorners = 2;
+        int darkMode = 1;
         // Runs from SourceInitialized because the window handle is zero until then. Both values
         // are 4-byte ints, which is what the size argument states.
-        DwmSetWindowAttribute(h, 20, ref t, 4);
-        DwmSetWindowAttribute(h, r, ref s, 4);
+        DwmSetWindowAttribute(handle, 20, ref darkMode, 4);
+        DwmSetWindowAttribute(handle, cornerPreference, ref roundCorners, 4);
     }
 
     void ToggleMaximize(object sender, RoutedEventArgs e) => WindowState =
