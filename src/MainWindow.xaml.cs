@@ -85,7 +85,7 @@ public partial class MainWindow : DarkTemplateWindow
         ConfigureServer_Click(this, new RoutedEventArgs());
     }
 
-    private async void OpenServerGui_Click(object sender, RoutedEventArgs e)
+    private void OpenServerGui_Click(object sender, RoutedEventArgs e)
     {
         // The server may be created for the first time before its runtime
         // has been installed, so resolve the runtime before checking for it.
@@ -133,8 +133,6 @@ public partial class MainWindow : DarkTemplateWindow
         {
             UseShellExecute = true
         });
-
-        await Task.CompletedTask;
     }
 
     /// <summary>
@@ -471,15 +469,14 @@ public partial class MainWindow : DarkTemplateWindow
                 return;
             }
             bool isFabric = string.Equals(options.Runtime, "Fabric", StringComparison.OrdinalIgnoreCase);
-            string version; int requiredJava;
             // Fabric is resolved for the version shown in VersionBox. Paper always takes its
             // newest supported stable build.
             var fabricBuild = isFabric ? await _fabric.GetNewestStableAsync(VersionBox.Text) : null;
             var build = isFabric ? null : await _paper.GetNewestSupportedStableAsync();
-            version = fabricBuild?.GameVersion ?? build!.Version;
+            var version = fabricBuild?.GameVersion ?? build!.Version;
             VersionBox.ItemsSource = new[] { version };
             VersionBox.SelectedIndex = 0;
-            requiredJava = RequiredJavaMajor(version);
+            var requiredJava = RequiredJavaMajor(version);
             Write(isFabric
                 ? $"Latest stable: Fabric Loader {fabricBuild!.LoaderVersion} for Minecraft {version}; requires Java {requiredJava}."
                 : $"Latest stable: Paper {version} build {build!.Build}; requires Java {requiredJava}.");
